@@ -50,7 +50,7 @@ public class AlgoRL78IdCheck : IRun, IOperation
 
         // Only the first DEVICE_CODE_SIZE bytes are compared, so both arrays must hold at least
         // that many or indexing throws before any mismatch can be reported.
-        for (i = 0; i < RL78Const.DEVICE_CODE_SIZE; i++)
+        for (i = 0; i < RL78Constants.DEVICE_CODE_SIZE; i++)
         {
             var expectedDeviceCode = _parms.DeviceCode[i];
             var currentDeviceCode = _deviceData.DeviceCode[i];
@@ -63,7 +63,7 @@ public class AlgoRL78IdCheck : IRun, IOperation
 
         // Same rule for the name: both arrays need DEVICE_NAME_SIZE bytes, and the message shows
         // each byte in hex rather than as text.
-        for (i = 0; i < RL78Const.DEVICE_NAME_SIZE; i++)
+        for (i = 0; i < RL78Constants.DEVICE_NAME_SIZE; i++)
         {
             var expectedDeviceName = _parms.DeviceName[i];
             var currentDeviceName = _deviceData.DeviceName[i];
@@ -87,7 +87,7 @@ public class AlgoRL78IdCheck : IRun, IOperation
         {
             // Data flash starts at DATA_FLASH_START_ADDRESS, so the size is the last address minus
             // the start plus one. For example, a last address of 0xF1FFF gives 0x1000.
-            var actualDataFlashSize = _deviceData.LastAddressOfDataFlash - RL78Const.DATA_FLASH_START_ADDRESS + 1;
+            var actualDataFlashSize = _deviceData.LastAddressOfDataFlash - RL78Constants.DATA_FLASH_START_ADDRESS + 1;
             if (_parms.DataFlashSize != actualDataFlashSize)
             {
                 throw new ViperException(ErrorCodes.DeviceMismatch, $"DUT{_parms.DutId} Data flash size mismatch. Expected: 0x{_parms.DataFlashSize:X6}, Actual: 0x{actualDataFlashSize:X6}");
@@ -100,14 +100,14 @@ public class AlgoRL78IdCheck : IRun, IOperation
             // each one can be compared with the per-digit FwVersion bytes the device reported.
             var eFwVersion = RL78Helper.NumbersIn((int)FwVersion);
 
-            for (i = 0; i < RL78Const.DEVICE_VER_SIZE; i++)
+            for (i = 0; i < RL78Constants.DEVICE_VER_SIZE; i++)
             {
                 if (_deviceData.FwVersion[i] != eFwVersion[i])
                 {
                     // Digit numbering counts down, so index 0 is reported as digit 3 and the last
                     // index as digit 1.
                     throw new ViperException(ErrorCodes.DeviceMismatch,
-                        $"DUT{_parms.DutId} Device Fw version mismatch at digit {RL78Const.DEVICE_VER_SIZE - i}. Expected: {eFwVersion[i]}, Actual: {_deviceData.FwVersion[i]}");
+                        $"DUT{_parms.DutId} Device Fw version mismatch at digit {RL78Constants.DEVICE_VER_SIZE - i}. Expected: {eFwVersion[i]}, Actual: {_deviceData.FwVersion[i]}");
                 }
             }
         }

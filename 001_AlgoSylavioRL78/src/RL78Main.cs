@@ -65,9 +65,10 @@ public enum BaudRates
     At1000000 = 1000000
 }
 
-public static class RL78Const
+public static class RL78Constants
 {
     public const byte FLASH_BLANK_BYTE = 0xFF;
+    public const byte FLASH_ERASE_BYTE = FLASH_BLANK_BYTE;
     public const byte BLANK_CHECK_CFG_MODE = 0x01;
 
     /// <summary>
@@ -75,6 +76,7 @@ public static class RL78Const
     /// a size.
     /// </summary>
     public const uint DATA_FLASH_START_ADDRESS = 0xF1000;
+    public const uint CODE_FLASH_START_ADDRESS = 0;
 
     public const uint CFG_AREA_START_IN_IMAGE = 0xF00000;
     public const uint CFG_AREA_SIZE = 0x60;
@@ -84,13 +86,28 @@ public static class RL78Const
     public const uint SS_OFFSET = 0x0C;
     public const uint SE_OFFSET = 0x10;
     public const byte STATUS_ACK = 0x06;
+    public const byte ACK = STATUS_ACK;
     public const byte STATUS_BLANK_ERR = 0x1B;
+    public const byte SYLAVIO_MEM_NOT_BLANK = STATUS_BLANK_ERR;
     public const uint DEVICE_CODE_SIZE = 3U;
     public const uint DEVICE_NAME_SIZE = 10U;
     /// <summary>
     /// Number of firmware version digits that the ID check compares.
     /// </summary>
     public const uint DEVICE_VER_SIZE = 3U;
+
+    /// <summary>
+    /// The RL78's baud rate set codes for 115200, 250000, 500000 and 1000000 bps.
+    /// </summary>
+    public const byte BAUD_SETTING_1 = 0;
+    public const byte BAUD_SETTING_2 = 1;
+    public const byte BAUD_SETTING_3 = 2;
+    public const byte BAUD_SETTING_4 = 3;
+    /// <summary>
+    /// Voltage setting of the programming mode entry for 3.3 V.
+    /// </summary>
+    public const byte DEVICE_VDD_3P3 = 33;
+    public const uint SYLAVIO_SEQ_OK = (uint)AlgoUartDesignRL78.MbStatusCodes.STATUS_OK;
 }
 
 public enum RpiFileSections : byte

@@ -6,7 +6,7 @@ using System.Threading;
 using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
-using AlbeRo.Logger;
+using DataIO.Logger;
 using ViperExceptions;
 
 namespace AlgoUartDesignSylavioRL78
