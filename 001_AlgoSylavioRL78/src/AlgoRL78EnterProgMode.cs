@@ -74,6 +74,12 @@ namespace AlgoSylavioRL78
             MicroBlazeHandler.LoadByteCode(this._parms.AlgoUartDesignRL78, this._fpgaApi);
             this._parms.AlgoUartDesignRL78.HandshakeWithMbCodeAtStartup();
 
+            // Checked before the map is first indexed, in the debug line below.
+            if (!this._baudRateSettings.ContainsKey(this._parms.BaudRate))
+            {
+                throw new ViperException(ErrorCodes.RequestInvalid, $"Selected target baud rate is not supported by this device!");
+            }
+
             RL78Helper.WriteDebugLine(
                 $"DUT{this._parms.DutId}: Init BR = {(int)this._parms.InitBaudRate}, final BR = {(int)this._parms.BaudRate} (0x{this._baudRateSettings[this._parms.BaudRate]:X})");
 
@@ -88,13 +94,6 @@ namespace AlgoSylavioRL78
             else
             {
                 throw new ViperException(ErrorCodes.RequestInvalid, $"IoVoltageLevels should be set to V33. Current timing is based on it.");
-            }
-
-            // Checked before the indexer is used at the handshake; the debug line above already
-            // indexes the map and would fail first on an unsupported rate.
-            if (!this._baudRateSettings.ContainsKey(this._parms.BaudRate))
-            {
-                throw new ViperException(ErrorCodes.RequestInvalid, $"Selected target baud rate is not supported by this device!");
             }
 
             // The handshake starts at the initial rate; the UART is switched to the target rate
