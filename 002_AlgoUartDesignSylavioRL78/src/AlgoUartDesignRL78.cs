@@ -353,7 +353,7 @@ namespace AlgoUartDesignSylavioRL78
                 _api.MBWriteMemory(id, (MB_DATA_BUFFER_START_ADDRESS + MB_DATA_BUFFER_ID4AUTH_OFFSET) + i);
             }
 
-            _api.MBWriteMemory(dataCount, MbRegister.MB_PARAM_B);
+            _api.MBWriteMemory(idCount, MbRegister.MB_PARAM_B);
             // PARAM_A points the helper at the ID area and PARAM_B carries the length. The
             // response still uses MB_ADDRESS and MB_DATA_LENGTH as in the other read commands.
             _api.MBWriteMemory(MB_DATA_BUFFER_START_ADDRESS + MB_DATA_BUFFER_ID4AUTH_OFFSET, MbRegister.MB_PARAM_A);
