@@ -88,14 +88,7 @@ namespace AlgoSylavioRL78.Tests
             Assert.Equal(new byte[] { 0xFF, 0x11, 0x01, 0x02, 0x03, 0xFF }, image[0xFF..0x105]);
             Assert.Equal(new byte[] { 0xFF, 0x22, 0x05, 0xFF }, image[0xF100F..0xF1013]);
             Assert.True(image[0x105..0xF100F].All(b => b == 0xFF));
-            var options = new byte[0x60];
-            options[0] = 0x13;
-            options[4] = 0x07;
-            options[0xC] = 0x02;
-            options[0xD] = 0x01;
-            options[0x10] = 0x04;
-            options[0x11] = 0x03;
-            Assert.Equal(options, image[0xF00000..]);
+            Assert.Equal(RpiFiles.OptionsArea(0x13, 0x07, 0x0102, 0x0304), image[0xF00000..]);
         }
 
         [Fact]

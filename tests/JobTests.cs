@@ -110,14 +110,7 @@ namespace AlgoSylavioRL78.Tests
             runner.Run("ReadOnly");
             runner.Set("Regions", "0");
 
-            var options = new byte[0x60];
-            options[0] = 0x10;
-            options[4] = 0x05;
-            options[0xC] = 0x02;
-            options[0xD] = 0x01;
-            options[0x10] = 0x04;
-            options[0x11] = 0x03;
-            Assert.Equal(options, runner.ReadData["Flash Options"]);
+            Assert.Equal(RpiFiles.OptionsArea(0x10, 0x05, 0x0102, 0x0304), runner.ReadData["Flash Options"]);
             Assert.Equal(ErrorCodes.ReadFlashFail, Fails(runner, "ReadOnly"));
         }
 

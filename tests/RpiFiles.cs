@@ -45,6 +45,19 @@ namespace AlgoSylavioRL78.Tests
         }
 
         /// <summary>
+        /// The flash options area of an image, as the driver translates and reads it back.
+        /// </summary>
+        public static byte[] OptionsArea(byte flg, byte bot, ushort ss, ushort se)
+        {
+            var area = new byte[0x60];
+            area[0] = flg;
+            area[4] = bot;
+            BitConverter.TryWriteBytes(area.AsSpan(0xC), ss);
+            BitConverter.TryWriteBytes(area.AsSpan(0x10), se);
+            return area;
+        }
+
+        /// <summary>
         /// An image with code flash bytes at 0x100, data flash bytes at 0xF1010 and the options.
         /// </summary>
         public static string Image(byte code = 0x11, byte data = 0x22, string options = "FLG=0x00\r\nBOT=0x03\r\nSS=0x0000\r\nSE=0x003F\r\n")
