@@ -73,17 +73,24 @@ namespace AlgoSylavioRL78.Tests
             Assert.Equal(Tuple.Create(false, (string)null), driver.DetectTranslatedImage(RpiFiles.Write("S1050000010200F7\r\n", withChecksum: false)));
         }
 
-        [Fact]
-        public void TranslateImagePlacesFlashAndOptionBytes()
+        /// <summary>
+        /// The image that TranslateImage writes to the host's stream.
+        /// </summary>
+        private static byte[] Translate(string path)
         {
-            var path = RpiFiles.Image(options: "FLG=0x13\r\nBOT=0x07\r\nSS=0x0102\r\nSE=0x0304\r\nOTHER=0x55\r\n[Lockbit]\r\nS1050200AAAA00\r\n");
             using var stream = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
-
             NewDriver().TranslateImage(path, stream);
-
             var image = new byte[stream.Length];
             stream.Position = 0;
             stream.ReadExactly(image);
+            return image;
+        }
+
+        [Fact]
+        public void TranslateImagePlacesFlashAndOptionBytes()
+        {
+            var image = Translate(RpiFiles.Image(options: "FLG=0x13\r\nBOT=0x07\r\nSS=0x0102\r\nSE=0x0304\r\nOTHER=0x55\r\n[Lockbit]\r\nS1050200AAAA00\r\n"));
+
             Assert.Equal(0xF00060, image.Length);
             Assert.Equal(new byte[] { 0xFF, 0x11, 0x01, 0x02, 0x03, 0xFF }, image[0xFF..0x105]);
             Assert.Equal(new byte[] { 0xFF, 0x22, 0x05, 0xFF }, image[0xF100F..0xF1013]);
@@ -94,15 +101,9 @@ namespace AlgoSylavioRL78.Tests
         [Fact]
         public void TranslateImageLeavesTheOptionsBlankWhenTheFileGivesNone()
         {
-            var path = RpiFiles.Image(options: string.Empty);
-            using var stream = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
+            var image = Translate(RpiFiles.Image(options: string.Empty));
 
-            NewDriver().TranslateImage(path, stream);
-
-            stream.Position = 0xF00000;
-            var options = new byte[0x60];
-            stream.ReadExactly(options);
-            Assert.True(options.All(b => b == 0xFF));
+            Assert.True(image[0xF00000..].All(b => b == 0xFF));
         }
 
         /// <summary>
