@@ -58,7 +58,7 @@ namespace ProgrammerHost
         {
             if (name == "Regions")
             {
-                this.Regions = value.Split(',').Select(int.Parse).ToArray();
+                this.Regions = value.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
             }
             else if (name == "Device")
             {
