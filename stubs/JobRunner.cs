@@ -215,8 +215,16 @@ namespace ProgrammerHost
                 throw new ArgumentException($"The driver refused {this.ImagePath}.");
             }
 
+            return Translate(loader, this.ImagePath);
+        }
+
+        /// <summary>
+        /// The image that the loader's TranslateImage writes to the host's stream.
+        /// </summary>
+        public static byte[] Translate(IFileLoader loader, string path)
+        {
             using var stream = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
-            loader.TranslateImage(this.ImagePath, stream);
+            loader.TranslateImage(path, stream);
             var image = new byte[stream.Length];
             stream.Position = 0;
             stream.ReadExactly(image);

@@ -1,11 +1,11 @@
 namespace AlgoSylavioRL78.Tests
 {
     using System;
-    using System.IO;
     using System.Linq;
     using System.Text;
     using AlgoFoundation;
     using DataIO.Viper.DriverInterface.Driver;
+    using ProgrammerHost;
     using ViperExceptions;
     using Xunit;
 
@@ -73,23 +73,10 @@ namespace AlgoSylavioRL78.Tests
             Assert.Equal(Tuple.Create(false, (string)null), driver.DetectTranslatedImage(RpiFiles.Write("S1050000010200F7\r\n", withChecksum: false)));
         }
 
-        /// <summary>
-        /// The image that TranslateImage writes to the host's stream.
-        /// </summary>
-        private static byte[] Translate(string path)
-        {
-            using var stream = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
-            NewDriver().TranslateImage(path, stream);
-            var image = new byte[stream.Length];
-            stream.Position = 0;
-            stream.ReadExactly(image);
-            return image;
-        }
-
         [Fact]
         public void TranslateImagePlacesFlashAndOptionBytes()
         {
-            var image = Translate(RpiFiles.Image(options: "FLG=0x13\r\nBOT=0x07\r\nSS=0x0102\r\nSE=0x0304\r\nOTHER=0x55\r\n[Lockbit]\r\nS1050200AAAA00\r\n"));
+            var image = JobRunner.Translate(NewDriver(), RpiFiles.Image(options: "FLG=0x13\r\nBOT=0x07\r\nSS=0x0102\r\nSE=0x0304\r\nOTHER=0x55\r\n[Lockbit]\r\nS1050200AAAA00\r\n"));
 
             Assert.Equal(0xF00060, image.Length);
             Assert.Equal(new byte[] { 0xFF, 0x11, 0x01, 0x02, 0x03, 0xFF }, image[0xFF..0x105]);
@@ -101,7 +88,7 @@ namespace AlgoSylavioRL78.Tests
         [Fact]
         public void TranslateImageLeavesTheOptionsBlankWhenTheFileGivesNone()
         {
-            var image = Translate(RpiFiles.Image(options: string.Empty));
+            var image = JobRunner.Translate(NewDriver(), RpiFiles.Image(options: string.Empty));
 
             Assert.True(image[0xF00000..].All(b => b == 0xFF));
         }
