@@ -15,6 +15,11 @@ namespace ProgrammerHost
 
     public class JobRunner
     {
+        /// <summary>
+        /// The most slices that the host hands an operation in one batch.
+        /// </summary>
+        private const long SlicesPerBatch = 16;
+
         private readonly Func<BaseAlgo> createDriver;
         private readonly Dictionary<string, string> settings = new Dictionary<string, string>();
 
@@ -244,24 +249,28 @@ namespace ProgrammerHost
         }
 
         /// <summary>
-        /// Hands the region's bytes of the image to its Program or Verify operation, streaming them
-        /// to the hardware between BeginWrite and EndWrite.
+        /// Hands the region's bytes of the image to its Program or Verify operation in batches of at
+        /// most SlicesPerBatch slices, streaming each to the hardware between BeginWrite and EndWrite.
         /// </summary>
         private void Consume(IMemoryRegion region, string name, byte[] image)
         {
             var operation = (IConsumeDataV3)this.Operation(region, name);
-            var slice = new Slice(region, image);
-            operation.BeginRange(region, slice.SliceOffset);
-            operation.BeginWrite(slice);
-            this.Fpga.DmaWrite(slice.Data, 0, slice.Data.Length);
-            operation.EndWrite(slice);
+            operation.BeginRange(region, region.MemoryMapOffset / region.SliceSizeBytes);
+            for (long first = 0; first < region.NumberOfSlices; first += SlicesPerBatch)
+            {
+                var slice = new Slice(region, image, first, Math.Min(SlicesPerBatch, region.NumberOfSlices - first));
+                operation.BeginWrite(slice);
+                this.Fpga.DmaWrite(slice.Data, 0, slice.Data.Length);
+                operation.EndWrite(slice);
+            }
+
             operation.EndRange(new int[0]);
         }
 
         private void Read(IMemoryRegion region)
         {
             var operation = (IProduceDataV3)this.Operation(region, "Read");
-            var slice = new Slice(region, null);
+            var slice = new Slice(region, null, 0, region.NumberOfSlices);
             operation.BeginRange(region, slice.SliceOffset);
             operation.Read(slice);
             operation.EndRange(new int[0]);
@@ -269,17 +278,18 @@ namespace ProgrammerHost
         }
 
         /// <summary>
-        /// All the slices of a region, with its bytes of the image, or a new buffer for a read;
-        /// slice indices count from address 0 of the memory map.
+        /// The count slices of a region from its slice first on, with their bytes of the image, or a
+        /// new buffer for a read; SliceOffset counts from address 0 of the memory map.
         /// </summary>
         private class Slice : IMultiSlice
         {
-            public Slice(IMemoryRegion region, byte[] image)
+            public Slice(IMemoryRegion region, byte[] image, long first, long count)
             {
-                this.NumberOfSlices = region.NumberOfSlices;
-                this.SliceOffset = region.MemoryMapOffset / region.SliceSizeBytes;
-                this.Length = region.NumberOfSlices * region.SliceSizeBytes;
-                this.Data = image?[(int)region.MemoryMapOffset..(int)(region.MemoryMapOffset + this.Length)] ?? new byte[this.Length];
+                this.NumberOfSlices = count;
+                this.SliceOffset = region.MemoryMapOffset / region.SliceSizeBytes + first;
+                this.Length = count * region.SliceSizeBytes;
+                var start = (int)(this.SliceOffset * region.SliceSizeBytes);
+                this.Data = image?[start..(start + (int)this.Length)] ?? new byte[this.Length];
             }
 
             public byte[] Data { get; }

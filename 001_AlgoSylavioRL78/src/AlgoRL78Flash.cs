@@ -50,6 +50,7 @@ namespace AlgoSylavioRL78
             {
                 
                 _inputDataLen = (uint)(slice.NumberOfSlices * _currentRegion.SliceSizeBytes);
+                _startOffset = (uint)(slice.SliceOffset * _currentRegion.SliceSizeBytes);
                 RL78Helper.WriteDebugLine($"DUT{_parms.DutId}: Entering BeginWrite (Program): start addr {_startOffset:X}, length {_inputDataLen:X}");
                 _parms.AlgoUartDesignRL78.StartWriteFlashDma(_startOffset, _inputDataLen);
                 RL78Helper.WriteDebugLine($"DUT{_parms.DutId}: Leaving BeginWrite (Program): start addr {_startOffset:X}, length {_inputDataLen:X}");
