@@ -183,23 +183,23 @@ namespace AlgoSylavioRL78
 
             // The flash options region alone is marked data-bound; the flash regions get an empty
             // set.
-            IDictionary<string, string> customItems = new Dictionary<string, string> { };
-            IDictionary<string, string> customItems2 = new Dictionary<string, string> { { "IsDataAlgoBound", "true" } };
+            IDictionary<string, string> flashFeatures = new Dictionary<string, string> { };
+            IDictionary<string, string> flashOptionsFeatures = new Dictionary<string, string> { { "IsDataAlgoBound", "true" } };
 
-            this.CodeFlash = new AlgoRL78Flash("Code Flash", RL78Constants.CODE_FLASH_START_ADDRESS, this.CodeFlashSize, this.CodeFlashBlockSize, RL78Constants.FLASH_ERASE_BYTE, customItems, this.FpgaApiMb3V03, this.RL78Parms);
+            this.CodeFlash = new AlgoRL78Flash("Code Flash", RL78Constants.CODE_FLASH_START_ADDRESS, this.CodeFlashSize, this.CodeFlashBlockSize, RL78Constants.FLASH_ERASE_BYTE, flashFeatures, this.FpgaApiMb3V03, this.RL78Parms);
             this.MemoryRegions.Add(this.CodeFlash);
 
             // A size of 0 means the part has no data flash, so no region is added and DataFlash
             // stays null.
             if (this.DataFlashSize != 0)
             {
-                this.DataFlash = new AlgoRL78Flash("Data Flash", RL78Constants.DATA_FLASH_START_ADDRESS, this.DataFlashSize, this.DataFlashBlockSize, RL78Constants.FLASH_ERASE_BYTE, customItems, this.FpgaApiMb3V03, this.RL78Parms);
+                this.DataFlash = new AlgoRL78Flash("Data Flash", RL78Constants.DATA_FLASH_START_ADDRESS, this.DataFlashSize, this.DataFlashBlockSize, RL78Constants.FLASH_ERASE_BYTE, flashFeatures, this.FpgaApiMb3V03, this.RL78Parms);
                 this.MemoryRegions.Add(this.DataFlash);
             }
 
             // Flash options are a 96-byte region with a 96-byte block at 0xF00000, outside both
             // flash ranges.
-            this.FlashOptions = new AlgoRl78FlashConfig("Flash Options", 0xF00000, 96, 96, RL78Constants.FLASH_ERASE_BYTE, customItems2, this.FpgaApiMb3V03, this.RL78Parms);
+            this.FlashOptions = new AlgoRl78FlashConfig("Flash Options", 0xF00000, 96, 96, RL78Constants.FLASH_ERASE_BYTE, flashOptionsFeatures, this.FpgaApiMb3V03, this.RL78Parms);
             this.MemoryRegions.Add(this.FlashOptions);
 
             // Microcode is only loaded when an FPGA is present, so Init can build regions without
@@ -222,10 +222,10 @@ namespace AlgoSylavioRL78
 
             this.FpgaApiMb3V03.UART_Setup((int)this.RL78Parms.InitBaudRate, 3, "EX7", "EX7");
 
-            byte[] deviceSig = new byte[3];
+            byte[] statusByte = new byte[3];
             // Uses the lowest baud setting so the probe does not depend on the configured target
             // rate.
-            uint errorCode = this.RL78Parms.AlgoUartDesignRL78.EnterProgMode(RL78Constants.BAUD_SETTING_1, RL78Constants.DEVICE_VDD_3P3, deviceSig, 3);
+            uint errorCode = this.RL78Parms.AlgoUartDesignRL78.EnterProgMode(RL78Constants.BAUD_SETTING_1, RL78Constants.DEVICE_VDD_3P3, statusByte, 3);
             if (errorCode != RL78Constants.SYLAVIO_SEQ_OK)
             {
                 socketEmpty = true;

@@ -38,11 +38,11 @@ namespace AlgoSylavioRL78
             private uint _inputDataLen;
             private IMemoryRegion _currentRegion;
 
-            public AlgoRL78WriteFlash(IAlgoFpgaApi api, RL78Parms parameters, long pageSize)
+            public AlgoRL78WriteFlash(IAlgoFpgaApi api, RL78Parms parameters, long sliceSize)
             {
                 this._parms = parameters;
                 this._fpgaApi = api;
-                this.SliceSize = pageSize; 
+                this.SliceSize = sliceSize; 
             }
             #region ISliceOperationV3 Members
 
@@ -172,11 +172,11 @@ namespace AlgoSylavioRL78
             private uint _totalNrOfSlicesInRange;
 
 
-            public AlgoRL78VerifyFlash(IAlgoFpgaApi api, RL78Parms parameters, long pageSize)
+            public AlgoRL78VerifyFlash(IAlgoFpgaApi api, RL78Parms parameters, long sliceSize)
             {
                 this._parms = parameters;
                 this._fpgaApi = api;
-                this.SliceSize = pageSize;
+                this.SliceSize = sliceSize;
             }
             #region ISliceOperationV3 Members
 
@@ -242,14 +242,14 @@ namespace AlgoSylavioRL78
                  
                 if (_parms.VerifyModeSelection == Rl78AlgoVerifyModeSelection.Checksum)
                 {
-                    byte[] ranesCrc = new byte[2];
-                    uint rsp = _parms.AlgoUartDesignRL78.ChecksumCommand(_rangeStartAddress, rangeEndAddress, ranesCrc, 2);
+                    byte[] rangeCrcBytes = new byte[2];
+                    uint rsp = _parms.AlgoUartDesignRL78.ChecksumCommand(_rangeStartAddress, rangeEndAddress, rangeCrcBytes, 2);
                     if (rsp != 0)
                     {
                         throw new ViperException(ErrorCodes.VerifyFlashFail, $"DUT{_parms.DutId}: Checksum command failed in range  0x{_rangeStartAddress:X} - 0x{rangeEndAddress:X}. Error code 0x{rsp:X}.");
                     }
 
-                    uint rangeCrc16 = (uint)(ranesCrc[0] | (ranesCrc[1] << 8));
+                    uint rangeCrc16 = (uint)(rangeCrcBytes[0] | (rangeCrcBytes[1] << 8));
 
                     if (_rangeChecksum != rangeCrc16)
                     {
@@ -345,11 +345,11 @@ namespace AlgoSylavioRL78
             private RL78Parms _parms;
             private IAlgoFpgaApi _fpgaApi;
 
-            public AlgoRL78ReadFlash(IAlgoFpgaApi api, RL78Parms parameters, long pageSize)
+            public AlgoRL78ReadFlash(IAlgoFpgaApi api, RL78Parms parameters, long sliceSize)
             {
                 this._parms = parameters;
                 this._fpgaApi = api;
-                this.SliceSize = pageSize; 
+                this.SliceSize = sliceSize; 
             }
             #region ISliceOperationV3 Members
 

@@ -98,16 +98,16 @@ public class AlgoRL78IdCheck : IRun, IOperation
         {
             // The expected version is entered as one number and split into digits here, so that
             // each one can be compared with the per-digit FwVersion bytes the device reported.
-            var eFwVersion = RL78Helper.NumbersIn((int)FwVersion);
+            var expectedFwVersion = RL78Helper.NumbersIn((int)FwVersion);
 
             for (i = 0; i < RL78Constants.DEVICE_VER_SIZE; i++)
             {
-                if (_deviceData.FwVersion[i] != eFwVersion[i])
+                if (_deviceData.FwVersion[i] != expectedFwVersion[i])
                 {
                     // Digit numbering counts down, so index 0 is reported as digit 3 and the last
                     // index as digit 1.
                     throw new ViperException(ErrorCodes.DeviceMismatch,
-                        $"DUT{_parms.DutId} Device Fw version mismatch at digit {RL78Constants.DEVICE_VER_SIZE - i}. Expected: {eFwVersion[i]}, Actual: {_deviceData.FwVersion[i]}");
+                        $"DUT{_parms.DutId} Device Fw version mismatch at digit {RL78Constants.DEVICE_VER_SIZE - i}. Expected: {expectedFwVersion[i]}, Actual: {_deviceData.FwVersion[i]}");
                 }
             }
         }

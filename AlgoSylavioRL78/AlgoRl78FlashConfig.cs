@@ -38,11 +38,11 @@ namespace AlgoSylavioRL78
             private uint _inputDataLen;
             private IMemoryRegion _currentRegion;
 
-            public AlgoRl78WriteFlashCfg(IAlgoFpgaApi api, RL78Parms parameters, long pageSize)
+            public AlgoRl78WriteFlashCfg(IAlgoFpgaApi api, RL78Parms parameters, long sliceSize)
             {
                 this._parms = parameters;
                 this._fpgaApi = api;
-                this.SliceSize = pageSize; 
+                this.SliceSize = sliceSize; 
             }
             #region ISliceOperationV3 Members
 
@@ -168,11 +168,11 @@ namespace AlgoSylavioRL78
             private uint _startOffset;
             private uint _inputDataLen;
 
-            public AlgoRl78VerifyFlashCfg(IAlgoFpgaApi api, RL78Parms parameters, long pageSize)
+            public AlgoRl78VerifyFlashCfg(IAlgoFpgaApi api, RL78Parms parameters, long sliceSize)
             {
                 this._parms = parameters;
                 this._fpgaApi = api;
-                this.SliceSize = pageSize;
+                this.SliceSize = sliceSize;
             }
             #region ISliceOperationV3 Members
 
@@ -183,7 +183,7 @@ namespace AlgoSylavioRL78
                 if (!RL78Helper.IsByteArrayBlank(slice.Data, 0u, 96))
                 {
                     RL78Helper.WriteDebugLine($"DUT{_parms.DutId}: Entering BeginWrite Verify): addr {_startOffset:X}, length {_inputDataLen:X}");
-                    byte[] securitAuthorityData = CreateParamBufferForSecurityCommand(slice.Data);
+                    byte[] expectedSecurityData = CreateParamBufferForSecurityCommand(slice.Data);
                     byte[] securityDataInDevice = new byte[8];
                     byte[] securityMask = {0x16, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x00, 0x00 };
 
@@ -193,12 +193,12 @@ namespace AlgoSylavioRL78
                         throw new ViperException(ErrorCodes.VerifyFlashFail, $"DUT{_parms.DutId}: Security Get command failed. Error code 0x{rsp:X}.");
                     }
 
-                    //Only compare bits defined in the mask which is bit matched with securitAuthorityData
+                    //Only compare bits defined in the mask which is bit matched with expectedSecurityData
                     for (int i = 0; i < 8; i++)
                     {
-                        if ((securityDataInDevice[i] & securityMask[i]) != (securitAuthorityData[i] & securityMask[i]))
+                        if ((securityDataInDevice[i] & securityMask[i]) != (expectedSecurityData[i] & securityMask[i]))
                         {
-                            throw new ViperException(ErrorCodes.VerifyFlashFail, $"DUT{_parms.DutId} Security Configuration mismatch at position {i}. Expected: 0x{securitAuthorityData[i]:X2}, Actual: 0x{securityDataInDevice[i]:X2}");
+                            throw new ViperException(ErrorCodes.VerifyFlashFail, $"DUT{_parms.DutId} Security Configuration mismatch at position {i}. Expected: 0x{expectedSecurityData[i]:X2}, Actual: 0x{securityDataInDevice[i]:X2}");
                         }
                     }
                     RL78Helper.WriteDebugLine($"DUT{_parms.DutId}: Leaving BeginWrite (Verify): addr {_startOffset:X}, length {_inputDataLen:X}");
@@ -288,7 +288,7 @@ namespace AlgoSylavioRL78
 
 
         }
-        #endregion AlgoRL78VerifyFlash
+        #endregion AlgoRL78VerifyFlashCfg
 
         #region AlgoRL78ReadFlashCfg
 
@@ -311,11 +311,11 @@ namespace AlgoSylavioRL78
             private uint _readStartAddress;
             private IMemoryRegion _currentRegion;
 
-            public AlgoRl78ReadFlashCfg(IAlgoFpgaApi api, RL78Parms parameters, long pageSize)
+            public AlgoRl78ReadFlashCfg(IAlgoFpgaApi api, RL78Parms parameters, long sliceSize)
             {
                 this._parms = parameters;
                 this._fpgaApi = api;
-                this.SliceSize = pageSize; 
+                this.SliceSize = sliceSize; 
             }
             #region ISliceOperationV3 Members
 
@@ -339,20 +339,20 @@ namespace AlgoSylavioRL78
                 }
                 RL78Helper.WriteDebugLine($"DUT{_parms.DutId} Device security data: {RL78Helper.ConvertByteArrayToString(securityData, " 0x")}");
 
-                byte tempData = 0;
+                byte flags = 0;
                 if ((securityData[0] & 0x02) == 0)
                 {
-                    tempData |= 0x10;
+                    flags |= 0x10;
                 }
                 if ((securityData[0] & 0x04) == 0)
                 {
-                    tempData |= 0x02;
+                    flags |= 0x02;
                 }
                 if ((securityData[0] & 0x10) == 0)
                 {
-                    tempData |= 0x01;
+                    flags |= 0x01;
                 }
-                dataSlice.Data[0] = tempData;
+                dataSlice.Data[0] = flags;
                 dataSlice.Data[0x4] = securityData[0x1];
                 dataSlice.Data[0xc] = securityData[0x2];
                 dataSlice.Data[0xd] = securityData[0x3];
@@ -440,23 +440,22 @@ namespace AlgoSylavioRL78
 
             paramBufferForSecurityCommand[0] = 0;
 
-            byte tempData1 = configBuffer[0];
-            if ((tempData1 & 0x01) == 0x01)
+            byte flags = configBuffer[0];
+            if ((flags & 0x01) == 0x01)
             {
                 paramBufferForSecurityCommand[0] |= 0x10;   // Disable full chip erase
             }
-            if ((tempData1 & 0x02) == 0x02)
+            if ((flags & 0x02) == 0x02)
             {
                 paramBufferForSecurityCommand[0] |= 0x04;   // Disable Mass Erase operation and Write Protect Reverse operation
             }
-            if ((tempData1 & 0x10) == 0x10)
+            if ((flags & 0x10) == 0x10)
             {
                 paramBufferForSecurityCommand[0] |= 0x02;   // Disable Reprogramming    
             }
 
-            tempData1 = paramBufferForSecurityCommand[0];
             // Reverse the bit value
-            paramBufferForSecurityCommand[0] = (byte)(~tempData1);
+            paramBufferForSecurityCommand[0] = (byte)~paramBufferForSecurityCommand[0];
 
             paramBufferForSecurityCommand[1] = configBuffer[0x4];
             paramBufferForSecurityCommand[2] = configBuffer[0xc];

@@ -392,8 +392,8 @@ namespace AlgoUartDesignSylavioRL78
             // The whole array is sent, while secDataCount is passed on separately as the length.
             for (uint i = 0; i < secDataBuffer.Length; i += 4)
             {
-                var id = (uint)(secDataBuffer[i] | (secDataBuffer[i + 1] << 8) | (secDataBuffer[i + 2]) << 16 | (secDataBuffer[i + 3] << 24));
-                _api.MBWriteMemory(id, (MB_DATA_BUFFER_START_ADDRESS + i));
+                var word = (uint)(secDataBuffer[i] | (secDataBuffer[i + 1] << 8) | (secDataBuffer[i + 2]) << 16 | (secDataBuffer[i + 3] << 24));
+                _api.MBWriteMemory(word, (MB_DATA_BUFFER_START_ADDRESS + i));
             }
 
             _api.MBWriteMemory(secDataCount, MbRegister.MB_DATA_LENGTH);
@@ -420,7 +420,7 @@ namespace AlgoUartDesignSylavioRL78
         public uint BlockErase(uint blockStartAddress)
         {
             _api.MBWriteMemory(blockStartAddress, MbRegister.MB_PARAM_A);
-            _api.MBWriteMemory(MB_DATA_BUFFER_START_ADDRESS, MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(MbCommands.BLOCK_ERASE, MbRegister.MB_COMMAND_WORD);
 
             return WaitCommandExecution(TIMEOUT_5_SEC);
         }
@@ -598,8 +598,8 @@ namespace AlgoUartDesignSylavioRL78
         {
             for (uint i = 0; i < secDataBuffer.Length; i += 4)
             {
-                var id = (uint)(secDataBuffer[i] | (secDataBuffer[i + 1] << 8) | (secDataBuffer[i + 2]) << 16 | (secDataBuffer[i + 3] << 24));
-                _api.MBWriteMemory(id, MB_DATA_BUFFER_START_ADDRESS + i);
+                var word = (uint)(secDataBuffer[i] | (secDataBuffer[i + 1] << 8) | (secDataBuffer[i + 2]) << 16 | (secDataBuffer[i + 3] << 24));
+                _api.MBWriteMemory(word, MB_DATA_BUFFER_START_ADDRESS + i);
             }
 
             _api.MBWriteMemory(secDataCount, MbRegister.MB_DATA_LENGTH);
@@ -614,8 +614,8 @@ namespace AlgoUartDesignSylavioRL78
         {
             for (uint i = 0; i < dataBuffer.Length; i += 4)
             {
-                var id = (uint)(dataBuffer[i] | (dataBuffer[i + 1] << 8) | (dataBuffer[i + 2]) << 16 | (dataBuffer[i + 3] << 24));
-                _api.MBWriteMemory(id, MB_DATA_BUFFER_START_ADDRESS + i);
+                var word = (uint)(dataBuffer[i] | (dataBuffer[i + 1] << 8) | (dataBuffer[i + 2]) << 16 | (dataBuffer[i + 3] << 24));
+                _api.MBWriteMemory(word, MB_DATA_BUFFER_START_ADDRESS + i);
             }
 
             _api.MBWriteMemory(dataCount, MbRegister.MB_DATA_LENGTH);
@@ -630,8 +630,8 @@ namespace AlgoUartDesignSylavioRL78
         {
             for (uint i = 0; i < dataBuffer.Length; i += 4)
             {
-                var id = (uint)(dataBuffer[i] | (dataBuffer[i + 1] << 8) | (dataBuffer[i + 2]) << 16 | (dataBuffer[i + 3] << 24));
-                _api.MBWriteMemory(id, MB_DATA_BUFFER_START_ADDRESS + i);
+                var word = (uint)(dataBuffer[i] | (dataBuffer[i + 1] << 8) | (dataBuffer[i + 2]) << 16 | (dataBuffer[i + 3] << 24));
+                _api.MBWriteMemory(word, MB_DATA_BUFFER_START_ADDRESS + i);
             }
 
             _api.MBWriteMemory(dataCount, MbRegister.MB_DATA_LENGTH);
@@ -646,8 +646,8 @@ namespace AlgoUartDesignSylavioRL78
         {
             for (uint i = 0; i < dataBuffer.Length; i += 4)
             {
-                var id = (uint)(dataBuffer[i] | (dataBuffer[i + 1] << 8) | (dataBuffer[i + 2]) << 16 | (dataBuffer[i + 3] << 24));
-                _api.MBWriteMemory(id, MB_DATA_BUFFER_START_ADDRESS + i);
+                var word = (uint)(dataBuffer[i] | (dataBuffer[i + 1] << 8) | (dataBuffer[i + 2]) << 16 | (dataBuffer[i + 3] << 24));
+                _api.MBWriteMemory(word, MB_DATA_BUFFER_START_ADDRESS + i);
             }
 
             _api.MBWriteMemory(dataCount, MbRegister.MB_DATA_LENGTH);
