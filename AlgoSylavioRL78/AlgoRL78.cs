@@ -199,7 +199,7 @@ namespace AlgoSylavioRL78
 
             // Flash options are a 96-byte region with a 96-byte block at 0xF00000, outside both
             // flash ranges.
-            this.FlashOptions = new AlgoRl78FlashConfig("Flash Options", 0xF00000, 96, 96, RL78Constants.FLASH_ERASE_BYTE, flashOptionsFeatures, this.FpgaApiMb3V03, this.RL78Parms);
+            this.FlashOptions = new AlgoRl78FlashConfig("Flash Options", RL78Constants.CFG_AREA_START_IN_IMAGE, RL78Constants.CFG_AREA_SIZE, RL78Constants.CFG_AREA_SIZE, RL78Constants.FLASH_ERASE_BYTE, flashOptionsFeatures, this.FpgaApiMb3V03, this.RL78Parms);
             this.MemoryRegions.Add(this.FlashOptions);
 
             // Microcode is only loaded when an FPGA is present, so Init can build regions without

@@ -125,19 +125,19 @@ namespace AlgoSylavioRL78
                 throw new ViperException(ErrorCodes.UnknownPart, $"DUT{this._parms.DutId}: Get Signature command failed. Error code 0x{sylavioHandShakeResult:X}.");
             }
 
-            this._deviceData.DeviceCode = new byte[3];
-            this._deviceData.DeviceName = new byte[10];
-            this._deviceData.FwVersion = new int[3];
-            Array.Copy(signature, 0, this._deviceData.DeviceCode, 0, 3);
-            Array.Copy(signature, 3, this._deviceData.DeviceName, 0, 10);
+            this._deviceData.DeviceCode = new byte[RL78Constants.DEVICE_CODE_SIZE];
+            this._deviceData.DeviceName = new byte[RL78Constants.DEVICE_NAME_SIZE];
+            this._deviceData.FwVersion = new int[RL78Constants.DEVICE_VER_SIZE];
+            Array.Copy(signature, 0, this._deviceData.DeviceCode, 0, RL78Constants.DEVICE_CODE_SIZE);
+            Array.Copy(signature, 3, this._deviceData.DeviceName, 0, RL78Constants.DEVICE_NAME_SIZE);
             // Addresses are 24-bit little-endian; bytes FF FF 00 give 0x00FFFF.
             this._deviceData.LastAddressOfCodeFlash = (uint)(signature[13] | (signature[14] << 8) | (signature[15] << 16));
             this._deviceData.LastAddressOfDataFlash = (uint)(signature[16] | (signature[17] << 8) | (signature[18] << 16));
-            Array.Copy(signature, 19, this._deviceData.FwVersion, 0, 3);
+            Array.Copy(signature, 19, this._deviceData.FwVersion, 0, RL78Constants.DEVICE_VER_SIZE);
 
             string logMsg = $"DUT{this._parms.DutId} Signature: {RL78Helper.ConvertByteArrayToString(signature, " ")}";
-            this._deviceData.SecurityData = new byte[8];
-            sylavioHandShakeResult = this._parms.AlgoUartDesignRL78.GetSecurityData(this._deviceData.SecurityData, 8);
+            this._deviceData.SecurityData = new byte[RL78Constants.SECURITY_DATA_SIZE_8B];
+            sylavioHandShakeResult = this._parms.AlgoUartDesignRL78.GetSecurityData(this._deviceData.SecurityData, RL78Constants.SECURITY_DATA_SIZE_8B);
             if (sylavioHandShakeResult != RL78Constants.SYLAVIO_SEQ_OK)
             {
                 throw new ViperException(ErrorCodes.UnknownPart, $"DUT{this._parms.DutId}: Security Get command failed. Error code 0x{sylavioHandShakeResult:X}.");

@@ -71,7 +71,7 @@ namespace AlgoSylavioRL78
                 // data memory first
                 if (this._parms.DataFlashSize != 0)
                 {
-                    result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.DATA_FLASH_START_ADDRESS, RL78Constants.DATA_FLASH_START_ADDRESS + this._parms.DataFlashSize - 1, 1);
+                    result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.DATA_FLASH_START_ADDRESS, RL78Constants.DATA_FLASH_START_ADDRESS + this._parms.DataFlashSize - 1, RL78Constants.BLANK_CHECK_CFG_MODE);
                     if (result != RL78Constants.SYLAVIO_SEQ_OK)
                     {
                         // Only the low byte of the result carries the device status, so "not
@@ -93,7 +93,7 @@ namespace AlgoSylavioRL78
                 }
 
                 // then code memory
-                result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.CODE_FLASH_START_ADDRESS, this._parms.CodeFlashSize - 1, 1);
+                result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.CODE_FLASH_START_ADDRESS, this._parms.CodeFlashSize - 1, RL78Constants.BLANK_CHECK_CFG_MODE);
                 if (result != RL78Constants.SYLAVIO_SEQ_OK)
                 {
                     if ((result & 0xFF) == RL78Constants.SYLAVIO_MEM_NOT_BLANK)
@@ -143,7 +143,7 @@ namespace AlgoSylavioRL78
 
             // If code flash is still not blank after block erase, a security release is tried,
             // which needs programming mode entered again before further commands.
-            result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.CODE_FLASH_START_ADDRESS, this._parms.CodeFlashSize - 1, 1);
+            result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.CODE_FLASH_START_ADDRESS, this._parms.CodeFlashSize - 1, RL78Constants.BLANK_CHECK_CFG_MODE);
             if (result != RL78Constants.SYLAVIO_SEQ_OK && (result & 0xff) == RL78Constants.SYLAVIO_MEM_NOT_BLANK)
             {
                 Logger.Info($"DUT{this._parms.DutId}: Mass Erase & Init... ");
@@ -162,14 +162,14 @@ namespace AlgoSylavioRL78
             //
             if (this._parms.DataFlashSize != 0)
             {
-                result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.DATA_FLASH_START_ADDRESS, RL78Constants.DATA_FLASH_START_ADDRESS + this._parms.DataFlashSize - 1, 1);
+                result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.DATA_FLASH_START_ADDRESS, RL78Constants.DATA_FLASH_START_ADDRESS + this._parms.DataFlashSize - 1, RL78Constants.BLANK_CHECK_CFG_MODE);
                 if (result != RL78Constants.SYLAVIO_SEQ_OK)
                 {
                     throw new ViperException(ErrorCodes.UnknownError, $"DUT{this._parms.DutId}: Blank check command failed. Error code 0x{result:X}.");
                 }
             }
 
-            result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.CODE_FLASH_START_ADDRESS, this._parms.CodeFlashSize - 1, 1);
+            result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.CODE_FLASH_START_ADDRESS, this._parms.CodeFlashSize - 1, RL78Constants.BLANK_CHECK_CFG_MODE);
             if (result != RL78Constants.SYLAVIO_SEQ_OK)
             {
                 throw new ViperException(ErrorCodes.UnknownError, $"DUT{this._parms.DutId}: Blank check command failed. Error code 0x{result:X}.");

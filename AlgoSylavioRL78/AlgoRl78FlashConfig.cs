@@ -51,12 +51,12 @@ namespace AlgoSylavioRL78
 
                 _inputDataLen = (uint)(slice.NumberOfSlices * _currentRegion.SliceSizeBytes);
 
-                if (!RL78Helper.IsByteArrayBlank(slice.Data, 0u, 96))
+                if (!RL78Helper.IsByteArrayBlank(slice.Data, 0u, (int)RL78Constants.CFG_AREA_SIZE))
                 {
                     RL78Helper.WriteDebugLine($"DUT{_parms.DutId}: Entering BeginWrite (Program): start addr {_startOffset:X}, length {_inputDataLen:X}");
                     byte[] paramBuf = CreateParamBufferForSecurityCommand(slice.Data);
                     RL78Helper.WriteDebugLine($"DUT{_parms.DutId} Device security data: {RL78Helper.ConvertByteArrayToString(paramBuf, " ")}");
-                    uint rsp = _parms.AlgoUartDesignRL78.SetSecurityData(paramBuf,8);
+                    uint rsp = _parms.AlgoUartDesignRL78.SetSecurityData(paramBuf, RL78Constants.SECURITY_DATA_SIZE_8B);
                     if (rsp != 0)
                     {
                         throw new ViperException(ErrorCodes.WriteFlashFail, $"DUT{_parms.DutId}: Security Set command failed. Error code 0x{rsp:X}.");
@@ -180,21 +180,21 @@ namespace AlgoSylavioRL78
             {
                 _inputDataLen = (uint)(slice.NumberOfSlices * _currentRegion.SliceSizeBytes);
 
-                if (!RL78Helper.IsByteArrayBlank(slice.Data, 0u, 96))
+                if (!RL78Helper.IsByteArrayBlank(slice.Data, 0u, (int)RL78Constants.CFG_AREA_SIZE))
                 {
                     RL78Helper.WriteDebugLine($"DUT{_parms.DutId}: Entering BeginWrite Verify): addr {_startOffset:X}, length {_inputDataLen:X}");
                     byte[] expectedSecurityData = CreateParamBufferForSecurityCommand(slice.Data);
-                    byte[] securityDataInDevice = new byte[8];
+                    byte[] securityDataInDevice = new byte[RL78Constants.SECURITY_DATA_SIZE_8B];
                     byte[] securityMask = {0x16, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x00, 0x00 };
 
-                    uint rsp = _parms.AlgoUartDesignRL78.GetSecurityData(securityDataInDevice, 8);
+                    uint rsp = _parms.AlgoUartDesignRL78.GetSecurityData(securityDataInDevice, RL78Constants.SECURITY_DATA_SIZE_8B);
                     if (rsp != 0)
                     {
                         throw new ViperException(ErrorCodes.VerifyFlashFail, $"DUT{_parms.DutId}: Security Get command failed. Error code 0x{rsp:X}.");
                     }
 
                     //Only compare bits defined in the mask which is bit matched with expectedSecurityData
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < RL78Constants.SECURITY_DATA_SIZE_8B; i++)
                     {
                         if ((securityDataInDevice[i] & securityMask[i]) != (expectedSecurityData[i] & securityMask[i]))
                         {
@@ -325,13 +325,13 @@ namespace AlgoSylavioRL78
                 uint dataLength = (uint)(dataSlice.NumberOfSlices * _currentRegion.SliceSizeBytes);
                 RL78Helper.WriteDebugLine($"DUT{_parms.DutId}: Entering Read Flash Configs: addr {_readStartAddress:X}, length {dataLength:X}");
 
-                for (int i = 0; i < 96; i++)
+                for (int i = 0; i < RL78Constants.CFG_AREA_SIZE; i++)
                 {
                     dataSlice.Data[i] = 0;
                 }
 
-                byte[] securityData = new byte[8];
-                uint rsp = _parms.AlgoUartDesignRL78.GetSecurityData(securityData, 8);
+                byte[] securityData = new byte[RL78Constants.SECURITY_DATA_SIZE_8B];
+                uint rsp = _parms.AlgoUartDesignRL78.GetSecurityData(securityData, RL78Constants.SECURITY_DATA_SIZE_8B);
                 if (rsp != 0)
                 {
 
@@ -352,12 +352,12 @@ namespace AlgoSylavioRL78
                 {
                     flags |= 0x01;
                 }
-                dataSlice.Data[0] = flags;
-                dataSlice.Data[0x4] = securityData[0x1];
-                dataSlice.Data[0xc] = securityData[0x2];
-                dataSlice.Data[0xd] = securityData[0x3];
-                dataSlice.Data[0x10] = securityData[0x4];
-                dataSlice.Data[0x11] = securityData[0x5];
+                dataSlice.Data[RL78Constants.FLG_OFFSET] = flags;
+                dataSlice.Data[RL78Constants.BOT_OFFSET] = securityData[0x1];
+                dataSlice.Data[RL78Constants.SS_OFFSET] = securityData[0x2];
+                dataSlice.Data[RL78Constants.SS_OFFSET + 1] = securityData[0x3];
+                dataSlice.Data[RL78Constants.SE_OFFSET] = securityData[0x4];
+                dataSlice.Data[RL78Constants.SE_OFFSET + 1] = securityData[0x5];
 
                 RL78Helper.WriteDebugLine($"DUT{_parms.DutId}: Leaving Read: addr {_readStartAddress:X}, length {dataLength:X}");
             }
@@ -436,11 +436,11 @@ namespace AlgoSylavioRL78
 
         public static byte[] CreateParamBufferForSecurityCommand(byte[] configBuffer)
         {
-            byte[] paramBufferForSecurityCommand = new byte[8];
+            byte[] paramBufferForSecurityCommand = new byte[RL78Constants.SECURITY_DATA_SIZE_8B];
 
             paramBufferForSecurityCommand[0] = 0;
 
-            byte flags = configBuffer[0];
+            byte flags = configBuffer[RL78Constants.FLG_OFFSET];
             if ((flags & 0x01) == 0x01)
             {
                 paramBufferForSecurityCommand[0] |= 0x10;   // Disable full chip erase
@@ -457,11 +457,11 @@ namespace AlgoSylavioRL78
             // Reverse the bit value
             paramBufferForSecurityCommand[0] = (byte)~paramBufferForSecurityCommand[0];
 
-            paramBufferForSecurityCommand[1] = configBuffer[0x4];
-            paramBufferForSecurityCommand[2] = configBuffer[0xc];
-            paramBufferForSecurityCommand[3] = configBuffer[0xd];
-            paramBufferForSecurityCommand[4] = configBuffer[0x10];
-            paramBufferForSecurityCommand[5] = configBuffer[0x11];
+            paramBufferForSecurityCommand[1] = configBuffer[RL78Constants.BOT_OFFSET];
+            paramBufferForSecurityCommand[2] = configBuffer[RL78Constants.SS_OFFSET];
+            paramBufferForSecurityCommand[3] = configBuffer[RL78Constants.SS_OFFSET + 1];
+            paramBufferForSecurityCommand[4] = configBuffer[RL78Constants.SE_OFFSET];
+            paramBufferForSecurityCommand[5] = configBuffer[RL78Constants.SE_OFFSET + 1];
             paramBufferForSecurityCommand[6] = 0xFF;
             paramBufferForSecurityCommand[7] = 0xFF;
 

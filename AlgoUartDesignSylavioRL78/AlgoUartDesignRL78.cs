@@ -158,7 +158,7 @@ namespace AlgoUartDesignSylavioRL78
         /// return to zero. It throws instead of returning a status, and it does not wait for the
         /// DMA to finish.
         /// </summary>
-        public void MbGetControlWord(long timeoutMs = 100)
+        public void MbGetControlWord(long timeoutMs = TIMEOUT_100_MSEC)
         {
             uint readData = 1;
             var sleepTime = 1;
@@ -187,7 +187,7 @@ namespace AlgoUartDesignSylavioRL78
         /// clear MB_COMMAND_WORD to show it took the command. Then MB_STATUS_WORD must move off
         /// STATUS_INVALID to give the result.
         /// </summary>
-        private uint WaitCommandExecution(long timeoutMs = 100)
+        private uint WaitCommandExecution(long timeoutMs = TIMEOUT_100_MSEC)
         {
             uint readData = 1;
             var sleepTime = 1;
