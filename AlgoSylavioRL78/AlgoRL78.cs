@@ -248,8 +248,6 @@ namespace AlgoSylavioRL78
         {
             var distilledOperationQueue = new Queue<DriverOperation>();
 
-            int jobProcess = Convert.ToInt32(this.JobProcessEnum);
-
             int[] codeFlashAreasToProgram = null;
             int dataFlashAreaToProgram = 0;
             // The last enabled region index is treated as data flash and all before it as code
@@ -271,10 +269,10 @@ namespace AlgoSylavioRL78
 
             if (type == ExecutionFlowType.EraseProgramVerify)
             {
-                if (jobProcess == Convert.ToInt32(JobProgVerifyProcess.BlankCheck_Program_Verify))
+                if (this.JobProcessEnum == JobProgVerifyProcess.BlankCheck_Program_Verify)
                 {
                     // Erase runs before any programming unless the BCE setting is BceNone.
-                    if (Convert.ToInt32(this.JobBceProcessEnum) != Convert.ToInt32(JobBceProcess.BceNone))
+                    if (this.JobBceProcessEnum != JobBceProcess.BceNone)
                     {
                         distilledOperationQueue.Enqueue(new DriverOperation(DriverOperationType.BulkOperation, this.EraseOperation));
                     }
@@ -295,7 +293,7 @@ namespace AlgoSylavioRL78
                 }
 
                 // A verify-only job never erases or programs.
-                if (jobProcess == Convert.ToInt32(JobProgVerifyProcess.Verify))
+                if (this.JobProcessEnum == JobProgVerifyProcess.Verify)
                 {
                     if (codeFlashAreasToProgram != null && codeFlashAreasToProgram.Length > 0)
                     {
@@ -374,7 +372,7 @@ namespace AlgoSylavioRL78
 
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
-            return this.ValidateOperations(ref errors, this.PreRegionOperations, this.PreRegionOperationsSet2, this.PostRegionOperations, this.PostRegionOperationsSet2) == true;
+            return this.ValidateOperations(ref errors, this.PreRegionOperations, this.PreRegionOperationsSet2, this.PostRegionOperations, this.PostRegionOperationsSet2);
         }
 
         public override string Put(string cmd)
@@ -409,8 +407,7 @@ namespace AlgoSylavioRL78
             resultDevInfo.Add("DeviceName", deviceName);
             resultDevInfo.Add("DevFw", deviceFw);
 
-            var obj = new { version = 2, device = resultDevInfo, extended = resultExtendedInfo };
-            var result = JsonConvert.SerializeObject(obj);
+            var result = JsonConvert.SerializeObject(new { version = 2, device = resultDevInfo, extended = resultExtendedInfo });
 
             // Device data is cleared after reporting, so a second call without re-entering
             // programming mode shows empty values.

@@ -60,9 +60,7 @@ namespace AlgoSylavioRL78
             {
                 RL78Helper.WriteDebugLine($"DUT{_parms.DutId}: Entering EndWrite (Program) addr {_startOffset:X}, length {_inputDataLen:X}");
 
-                uint rsp;
-
-                rsp = _parms.AlgoUartDesignRL78.MbWaitDma();
+                uint rsp = _parms.AlgoUartDesignRL78.MbWaitDma();
                 if (rsp != 0)
                 {
                     throw new ViperException(ErrorCodes.WriteFlashFail, $"DUT {_parms.DutId}: Program Flash failed in address range 0x{_startOffset:X}-0x{(_startOffset + slice.Length - 1):X}. Error code: 0x{rsp:X8}");
@@ -162,7 +160,7 @@ namespace AlgoSylavioRL78
             }
             private bool _enabled = true;
             private RL78Parms _parms;
-            private AlgoPhy.IAlgoFpgaApi _fpgaApi;
+            private IAlgoFpgaApi _fpgaApi;
             private IMemoryRegion _currentRegion;
             private uint _deviceStartAddress;
             private uint _inputDataLen;
@@ -234,10 +232,7 @@ namespace AlgoSylavioRL78
 
             public void EndRange(int[] rangeCrc)
             {
-                uint rangeEndAddress;
-
-
-                rangeEndAddress = _rangeStartAddress + (uint)(((ulong)_totalNrOfSlicesInRange * (ulong)SliceSize) - 1);
+                uint rangeEndAddress = _rangeStartAddress + (uint)(_totalNrOfSlicesInRange * SliceSize - 1);
                 RL78Helper.WriteDebugLine($"DUT{_parms.DutId}: Entering EndRange (Verify): 0x{_rangeStartAddress:X} - 0x{rangeEndAddress:X}");
                  
                 if (_parms.VerifyModeSelection == Rl78AlgoVerifyModeSelection.Checksum)

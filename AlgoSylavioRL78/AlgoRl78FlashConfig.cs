@@ -163,7 +163,7 @@ namespace AlgoSylavioRL78
             }
             private bool _enabled = true;
             private RL78Parms _parms;
-            private AlgoPhy.IAlgoFpgaApi _fpgaApi;
+            private IAlgoFpgaApi _fpgaApi;
             private IMemoryRegion _currentRegion;
             private uint _startOffset;
             private uint _inputDataLen;
@@ -466,7 +466,7 @@ namespace AlgoSylavioRL78
             paramBufferForSecurityCommand[7] = 0xFF;
 
 
-            return (paramBufferForSecurityCommand);
+            return paramBufferForSecurityCommand;
         }
     }
 }

@@ -407,7 +407,7 @@ namespace AlgoUartDesignSylavioRL78
         {
             _api.MBWriteMemory(startAddress, MbRegister.MB_PARAM_A);
             _api.MBWriteMemory(endAddress, MbRegister.MB_PARAM_B);
-            _api.MBWriteMemory((uint)method, MbRegister.MB_PARAM_C);
+            _api.MBWriteMemory(method, MbRegister.MB_PARAM_C);
             _api.MBWriteMemory(MbCommands.BLOCK_BLANKCHECK, MbRegister.MB_COMMAND_WORD);
 
             return WaitCommandExecution(TIMEOUT_5_SEC);
