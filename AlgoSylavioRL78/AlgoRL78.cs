@@ -186,20 +186,20 @@ namespace AlgoSylavioRL78
             IDictionary<string, string> flashFeatures = new Dictionary<string, string> { };
             IDictionary<string, string> flashOptionsFeatures = new Dictionary<string, string> { { "IsDataAlgoBound", "true" } };
 
-            this.CodeFlash = new AlgoRL78Flash("Code Flash", RL78Constants.CODE_FLASH_START_ADDRESS, this.CodeFlashSize, this.CodeFlashBlockSize, RL78Constants.FLASH_ERASE_BYTE, flashFeatures, this.FpgaApiMb3V03, this.RL78Parms);
+            this.CodeFlash = new AlgoRL78Flash("Code Flash", RL78Constants.CODE_FLASH_START_ADDRESS, this.CodeFlashSize, this.CodeFlashBlockSize, RL78Constants.FLASH_BLANK_BYTE, flashFeatures, this.FpgaApiMb3V03, this.RL78Parms);
             this.MemoryRegions.Add(this.CodeFlash);
 
             // A size of 0 means the part has no data flash, so no region is added and DataFlash
             // stays null.
             if (this.DataFlashSize != 0)
             {
-                this.DataFlash = new AlgoRL78Flash("Data Flash", RL78Constants.DATA_FLASH_START_ADDRESS, this.DataFlashSize, this.DataFlashBlockSize, RL78Constants.FLASH_ERASE_BYTE, flashFeatures, this.FpgaApiMb3V03, this.RL78Parms);
+                this.DataFlash = new AlgoRL78Flash("Data Flash", RL78Constants.DATA_FLASH_START_ADDRESS, this.DataFlashSize, this.DataFlashBlockSize, RL78Constants.FLASH_BLANK_BYTE, flashFeatures, this.FpgaApiMb3V03, this.RL78Parms);
                 this.MemoryRegions.Add(this.DataFlash);
             }
 
             // Flash options are a 96-byte region with a 96-byte block at 0xF00000, outside both
             // flash ranges.
-            this.FlashOptions = new AlgoRl78FlashConfig("Flash Options", RL78Constants.CFG_AREA_START_IN_IMAGE, RL78Constants.CFG_AREA_SIZE, RL78Constants.CFG_AREA_SIZE, RL78Constants.FLASH_ERASE_BYTE, flashOptionsFeatures, this.FpgaApiMb3V03, this.RL78Parms);
+            this.FlashOptions = new AlgoRl78FlashConfig("Flash Options", RL78Constants.CFG_AREA_START_IN_IMAGE, RL78Constants.CFG_AREA_SIZE, RL78Constants.CFG_AREA_SIZE, RL78Constants.FLASH_BLANK_BYTE, flashOptionsFeatures, this.FpgaApiMb3V03, this.RL78Parms);
             this.MemoryRegions.Add(this.FlashOptions);
 
             // Microcode is only loaded when an FPGA is present, so Init can build regions without

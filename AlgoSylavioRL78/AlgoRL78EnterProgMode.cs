@@ -107,7 +107,7 @@ namespace AlgoSylavioRL78
                 throw new ViperException(ErrorCodes.UnknownPart, $"DUT{this._parms.DutId}: Programming mode could not be entered. Error code 0x{sylavioHandShakeResult:X}).");
             }
 
-            if (statusByte[0] != RL78Constants.ACK)
+            if (statusByte[0] != RL78Constants.STATUS_ACK)
             {
                 throw new ViperException(ErrorCodes.UnknownPart, $"DUT{this._parms.DutId}: Baud Rate Set command failed. Error code 0x{sylavioHandShakeResult:X}, Status code: 0x{statusByte[0]:X2}.");
             }

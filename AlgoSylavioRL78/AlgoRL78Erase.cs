@@ -76,7 +76,7 @@ namespace AlgoSylavioRL78
                     {
                         // Only the low byte of the result carries the device status, so "not
                         // blank" is told apart from real command failures there.
-                        if ((result & 0xFF) == RL78Constants.SYLAVIO_MEM_NOT_BLANK)
+                        if ((result & 0xFF) == RL78Constants.STATUS_BLANK_ERR)
                         {
                             isBlank = false;
                         }
@@ -96,7 +96,7 @@ namespace AlgoSylavioRL78
                 result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.CODE_FLASH_START_ADDRESS, this._parms.CodeFlashSize - 1, RL78Constants.BLANK_CHECK_CFG_MODE);
                 if (result != RL78Constants.SYLAVIO_SEQ_OK)
                 {
-                    if ((result & 0xFF) == RL78Constants.SYLAVIO_MEM_NOT_BLANK)
+                    if ((result & 0xFF) == RL78Constants.STATUS_BLANK_ERR)
                     {
                         isBlank = false;
                     }
@@ -144,7 +144,7 @@ namespace AlgoSylavioRL78
             // If code flash is still not blank after block erase, a security release is tried,
             // which needs programming mode entered again before further commands.
             result = this._parms.AlgoUartDesignRL78.BlockBlankCheck(RL78Constants.CODE_FLASH_START_ADDRESS, this._parms.CodeFlashSize - 1, RL78Constants.BLANK_CHECK_CFG_MODE);
-            if (result != RL78Constants.SYLAVIO_SEQ_OK && (result & 0xff) == RL78Constants.SYLAVIO_MEM_NOT_BLANK)
+            if (result != RL78Constants.SYLAVIO_SEQ_OK && (result & 0xff) == RL78Constants.STATUS_BLANK_ERR)
             {
                 Logger.Info($"DUT{this._parms.DutId}: Mass Erase & Init... ");
                 result = this._parms.AlgoUartDesignRL78.SecurityRelease();

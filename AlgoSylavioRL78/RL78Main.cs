@@ -68,7 +68,6 @@ public enum BaudRates
 public static class RL78Constants
 {
     public const byte FLASH_BLANK_BYTE = 0xFF;
-    public const byte FLASH_ERASE_BYTE = FLASH_BLANK_BYTE;
     public const byte BLANK_CHECK_CFG_MODE = 0x01;
 
     /// <summary>
@@ -86,9 +85,7 @@ public static class RL78Constants
     public const uint SS_OFFSET = 0x0C;
     public const uint SE_OFFSET = 0x10;
     public const byte STATUS_ACK = 0x06;
-    public const byte ACK = STATUS_ACK;
     public const byte STATUS_BLANK_ERR = 0x1B;
-    public const byte SYLAVIO_MEM_NOT_BLANK = STATUS_BLANK_ERR;
     public const uint DEVICE_CODE_SIZE = 3U;
     public const uint DEVICE_NAME_SIZE = 10U;
     /// <summary>
