@@ -139,10 +139,6 @@ namespace AlgoSylavioRL78
 
             #endregion
 
-            #region IProduceData Members
-
-            #endregion
-
 
         }
         #endregion AlgoRL78WriteFlash
@@ -314,10 +310,6 @@ namespace AlgoSylavioRL78
 
             #endregion
 
-            #region IProduceData Members
-
-            #endregion
-
 
         }
         #endregion AlgoRL78VerifyFlash
@@ -412,10 +404,6 @@ namespace AlgoSylavioRL78
             {
                 return null;
             }
-
-            #endregion
-
-            #region IConsumeData Members
 
             #endregion
 

@@ -143,10 +143,6 @@ namespace AlgoSylavioRL78
 
             #endregion
 
-            #region IProduceData Members
-
-            #endregion
-
 
         }
         #endregion AlgoRL78WriteFlashCfg
@@ -279,10 +275,6 @@ namespace AlgoSylavioRL78
             {
                 return null;
             }
-
-            #endregion
-
-            #region IProduceData Members
 
             #endregion
 
@@ -423,10 +415,6 @@ namespace AlgoSylavioRL78
             {
                 return null;
             }
-
-            #endregion
-
-            #region IConsumeData Members
 
             #endregion
 
